@@ -16,6 +16,7 @@ public abstract partial class ElasticSearchServices<T> : Disposable, IElasticSea
     protected ElasticSearchServices(IElasticClient elasticClient)
     {
         _elasticClient = elasticClient;
+        _indexName = elasticClient.Infer.IndexName<T>();
     }
 
     /// <summary>
@@ -116,7 +117,7 @@ public abstract partial class ElasticSearchServices<T> : Disposable, IElasticSea
 
         await _elasticClient.MapAsync<T>(m => m);
 
-        var result = await _elasticClient.IndexAsync(entity);
+        var result = await _elasticClient.IndexDocumentAsync(entity);
         return result.IsValid && result.ApiCall.Success ? ConvertToKey(result.Id) : null;
     }
 
@@ -141,10 +142,8 @@ public abstract partial class ElasticSearchServices<T> : Disposable, IElasticSea
     public virtual async Task<bool> UpdateAsync(object id, T entity)
     {
         await CreateIndexIfNotExist();
-        // Sequence number and primary term are fixed at 0, so the update is conditional on the
-        // document still being at that version.
         var result = await _elasticClient.UpdateAsync(new DocumentPath<T>(id.ToString()),
-            u => u.IfSequenceNumber(0).IfPrimaryTerm(0).Doc(entity));
+            u => u.Doc(entity));
         return result.IsValid && result.ApiCall.Success;
     }
 

@@ -1,0 +1,6 @@
+namespace TORDAREL.Core.ElasticSearch;
+
+public enum MatchType
+{
+    Keyword
+}
