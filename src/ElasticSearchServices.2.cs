@@ -98,10 +98,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
             if (isSingle)
             {
                 // With one field, a DateTime value is accepted only for a DateTime field, and a
-                // DateTime field accepts only a DateTime value. This keeps the (DateTime) casts in
-                // the comparison branches from failing at run time. A Nullable<DateTime> field
-                // type is not equal to typeof(DateTime), so it takes the non-date path.
-                if ((type == typeof(DateTime) && !(conditionParam.Value is DateTime))
+                // DateTime field accepts only a DateTime value, or a RangeDateValue for InRangeDate.
+                // This keeps the (DateTime) casts in the comparison branches from failing at run
+                // time. A Nullable<DateTime> field type is not equal to typeof(DateTime), so it
+                // takes the non-date path.
+                if ((type == typeof(DateTime) && !(conditionParam.Value is DateTime || conditionParam.Value is RangeDateValue))
                     || (type != typeof(DateTime) && (conditionParam.Value is DateTime)))
                 {
                     return null;

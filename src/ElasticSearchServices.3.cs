@@ -1514,7 +1514,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
 
                         var queriesOutRange = new List<QueryContainer>();
                         // The start bound becomes a strict "less than" clause and the end bound a
-                        // strict "greater than" clause. Both are collected into the same Must list
+                        // strict "greater than" clause. Both are collected into the same Should list
                         // below.
                         if (outRangeValue.Start != null)
                         {
@@ -1581,10 +1581,10 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         }
 
                         // The collected "less than start" and "greater than end" clauses are
-                        // joined under Must.
+                        // joined under Should: either side is enough.
                         shouldMustNots.Add(new QueryContainer(new BoolQuery
                         {
-                            Must = queriesOutRange
+                            Should = queriesOutRange
                         }));
                         break;
                 }
