@@ -88,7 +88,7 @@ internal static class QueryDsl
     /// <summary>
     /// Orders sources by the sort keys: "_score" ties (every hit scores 1.0), a field sorts by its
     /// least value ascending and its greatest descending, and a source without it as if it held
-    /// missing, else last.
+    /// missing, or last when no missing is given.
     /// </summary>
     public static IComparer<JsonObject> Sorting(JsonNode sort)
     {
@@ -107,7 +107,7 @@ internal static class QueryDsl
                 {
                     var values = Values(new Scope(source, "", null), field).ToList();
                     if (values.Count == 0)
-                        return missing?.ToString() == "_last" ? null : missing;
+                        return missing;
                     values.Sort(Compare);
                     return descending ? values[^1] : values[0];
                 }
@@ -124,12 +124,7 @@ internal static class QueryDsl
 
     private static bool Bool(JsonObject body, Scope scope)
     {
-        List<JsonNode> Clauses(string occur) => body[occur] switch
-        {
-            JsonArray clauses => clauses.ToList(),
-            JsonObject clause => [clause],
-            _ => []
-        };
+        List<JsonNode> Clauses(string occur) => body[occur]?.AsArray().ToList() ?? [];
         var must = Clauses("must");
         var should = Clauses("should");
         return must.All(clause => Matches(clause, scope))
@@ -138,11 +133,11 @@ internal static class QueryDsl
     }
 
     /// <summary>
-    /// The one member of a leaf query that names its field, beside _name and boost.
+    /// The one member of a leaf query that names its field, beside _name.
     /// </summary>
     private static (string Field, JsonNode Spec) FieldOf(JsonNode body)
     {
-        var (field, spec) = body.AsObject().First(member => member.Key is not ("_name" or "boost"));
+        var (field, spec) = body.AsObject().First(member => member.Key != "_name");
         return (field, spec);
     }
 
