@@ -476,7 +476,7 @@ public abstract partial class ElasticSearchServices<T> : Disposable, IElasticSea
 
 					//gom nhóm theo pathNested
 					var groupedNestedConditions = lstNestedParam
-						.Select(x => new { Path = GetNestedPath(x.Field), ConditionParam = x })
+						.Select(x => new { Path = GetNestedPath(x.Field.Split(',')[0]), ConditionParam = x })
 						.GroupBy(g => g.Path)
 						.ToDictionary(grp => grp.Key, grp => grp.Select(c => c.ConditionParam).ToList());
 
