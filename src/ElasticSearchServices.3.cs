@@ -23,7 +23,8 @@ namespace TORDAREL.Core.ElasticSearch.Services
         /// Builds one NestedQuery at the given path from a list of conditions. Each condition
         /// becomes a Bool query whose Should holds its alternatives (escape variants, or one clause
         /// per field), so any one alternative satisfies it. Those per-condition queries are then
-        /// joined by logicType: And as Must, Or as Should, Not as MustNot. Conditions with no
+        /// joined by logicType: And as Must, Or and Not as Should (the caller's Not group negates
+        /// the nested query). Conditions with no
         /// field, or with a null value the operator cannot use, are skipped and do not appear at
         /// all. An unknown logicType returns null.
         /// </summary>
@@ -471,8 +472,8 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                         {
                                             new ExistsQuery
                                             {
-                                                Field = defaultFieldName,
-                                                Name = defaultFieldName
+                                                Field = keyName,
+                                                Name = keyName
                                             }
                                         }
                                     });
@@ -492,8 +493,8 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                         {
                                             new WildcardQuery
                                             {
-                                                Field = defaultFieldName,
-                                                Name = defaultFieldName,
+                                                Field = keyName,
+                                                Name = keyName,
                                                 Value = "*"
                                             }
                                         }
@@ -1615,12 +1616,12 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     });
 
                 case LogicType.Not:
-                    // Not: a nested object at path qualifies only if it matches none of the
-                    // conditions.
+                    // Not: the conditions are listed as alternatives; the Not group around this
+                    // query excludes a document when any nested object matches any of them.
                     return new QueryContainer(new NestedQuery
                     {
                         Path = path,
-                        Query = new BoolQuery { MustNot = shoulds }
+                        Query = new BoolQuery { Should = shoulds }
                     });
 
                 default:
