@@ -962,8 +962,6 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 continue;
                             var eType = dicFieldType[field];
                             var fName = dicFieldName[field];
-                            // The null-value clause here is built on defaultFieldName, the first
-                            // listed field's name, for every entry in the list.
                             if (conditionParam.Value == null)
                             {
                                 if (IsNestedField(field))
@@ -977,8 +975,8 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                                 {
                                                     new ExistsQuery()
                                                     {
-                                                        Field = defaultFieldName,
-                                                        Name = defaultFieldName
+                                                        Field = fName,
+                                                        Name = fName
                                                     }
                                                 }
                                         }
@@ -992,8 +990,8 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                             {
                                                 new ExistsQuery()
                                                 {
-                                                    Field = defaultFieldName,
-                                                    Name = defaultFieldName
+                                                    Field = fName,
+                                                    Name = fName
                                                 }
                                             }
                                     });
@@ -1014,8 +1012,8 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                                     {
                                                         new WildcardQuery()
                                                         {
-                                                            Field = defaultFieldName,
-                                                            Name = defaultFieldName,
+                                                            Field = fName,
+                                                            Name = fName,
                                                             Value = "*"
                                                         }
                                                     }
@@ -1030,13 +1028,14 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                                 {
                                                     new WildcardQuery()
                                                     {
-                                                        Field = defaultFieldName,
-                                                        Name = defaultFieldName,
+                                                        Field = fName,
+                                                        Name = fName,
                                                         Value = "*"
                                                     }
                                                 }
                                         });
                                     }
+                                    continue;
                                 }
 
                                 var _fullTextField = GetEscapeTermFullTextField(field);
@@ -1117,13 +1116,13 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 }
                                 else
                                 {
-                                    // This clause is kept as should, not must_not. It is added as
-                                    // one alternative in the outer OR.
+                                    // Each phrase clause sits under must_not, as in the nested case and
+                                    // the single-field NotEqual.
                                     if (_fullTextField == null)
                                     {
                                         shoulds.Add(new BoolQuery()
                                         {
-                                            Should = new List<QueryContainer>
+                                            MustNot = new List<QueryContainer>
                                             {
                                                 new MatchPhraseQuery
                                                 {
@@ -1179,7 +1178,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
 
                                         shoulds.Add(new BoolQuery()
                                         {
-                                            Should = allShoulds
+                                            MustNot = allShoulds
                                         });
                                     }
                                 }
