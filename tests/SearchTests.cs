@@ -149,6 +149,10 @@ public class SearchTests
     {
         await Seed();
         Assert.Equal(["p3", "p4"], await Find("Name,Code", OperatorType.Contain, "of"));
+        Assert.Equal(["p1", "p3", "p4"], await Find("Name,NameFulltext", OperatorType.NotEqual, "Ban go"));
+        await _service.AddAsync(NewProduct("p5", "", null, 1, 1, DateTime.Today));
+        Assert.Equal(["p1", "p2", "p3", "p4", "p5"], await Find("Code,Name", OperatorType.NotEqual, null));
+        Assert.Equal(["p1", "p2", "p3", "p4"], await Find("Code,Name", OperatorType.NotEqual, ""));
     }
 
     [Fact]
@@ -162,6 +166,15 @@ public class SearchTests
         Assert.Equal(["p1"], await Find(Group(LogicType.And,
             Condition("nested_Items.Sku", OperatorType.Equal, "A1"),
             Condition("nested_Items.Qty", OperatorType.OutRange, new RangeValue { Start = 3, End = 8 }))));
+        Assert.Equal(["p2"], await Find(Group(LogicType.And,
+            Condition("nested_Items.Qty", OperatorType.Equal, 7),
+            Condition("nested_Items.Note,nested_Items.Sku", OperatorType.NotEqual, null))));
+        Assert.Equal(["p1"], await Find(Group(LogicType.And,
+            Condition("nested_Items.Qty", OperatorType.Equal, 2),
+            Condition("nested_Items.Note,nested_Items.Sku", OperatorType.NotEqual, ""))));
+        Assert.Equal(["p1"], await Find(Group(LogicType.And,
+            Condition("nested_Items.Qty", OperatorType.Equal, 9),
+            Condition("nested_Items.Note,nested_Items.Sku", OperatorType.Contain, "2"))));
     }
 
     [Fact]
@@ -172,6 +185,9 @@ public class SearchTests
             Condition("Quantity", OperatorType.Greater, 15),
             Condition("Code", OperatorType.Equal, "BG-02"))));
         Assert.Equal(["p1", "p2", "p4"], await Find(Group(LogicType.Not, Condition("Quantity", OperatorType.Lower, 5))));
+        Assert.Equal(["p3", "p4"], await Find(Group(LogicType.Not,
+            Condition("nested_Items.Sku", OperatorType.Equal, "A1"),
+            Condition("nested_Items.Qty", OperatorType.Equal, 2))));
         var and = Group(LogicType.And, Condition("Price", OperatorType.Greater, 50));
         and.GroupConditionParams = [Group(LogicType.Or,
             Condition("Quantity", OperatorType.Lower, 1),

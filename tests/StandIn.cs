@@ -7,6 +7,7 @@ namespace Tests;
 public class Item
 {
     public string Sku { get; set; }
+    public string Note { get; set; }
     public int Qty { get; set; }
 }
 
