@@ -299,12 +299,11 @@ public abstract partial class ElasticSearchServices<T> : Disposable, IElasticSea
     public virtual async Task<ESPagedList<T>> GetPagingAsync(string query, int index = 1, int size = 10)
     {
         await CreateIndexIfNotExist();
-        // The query and index arguments are not used here: this returns up to 1000 documents from
-        // the first hit with no source and reports index and size only as metadata.
+        // The query string selects the documents; index and size pick the page.
         var data = await _elasticClient.SearchAsync<T>(s => s
-            .MatchAll()
-            .Size(1000)
-            .Source(false)
+            .Query(q => q.QueryString(qs => qs.Query(query)))
+            .From((index - 1) * size)
+            .Size(size)
         );
         var totalfilter = data.Total;
         // Page count rounds up; e.g. 25 hits with size 10 gives 3 pages. A size of zero makes this

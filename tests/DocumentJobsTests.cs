@@ -135,11 +135,13 @@ public class DocumentJobsTests
     }
 
     [Fact]
-    public async Task PagingByQueryCountsPagesAndEchoesTheIndex()
+    public async Task PagingByQueryGivesThePageOfTheMatchingDocuments()
     {
-        await _service.BulkAsync(Enumerable.Range(1, 25).Select(i => NewProduct("p" + i)));
-        var page = await _service.GetPagingAsync("anything", 2, 10);
-        Assert.Equal((25, 3, 2, 10), (page.TotalFilter, page.TotalPages, page.PageIndex, page.PageSize));
+        await _service.BulkAsync(Enumerable.Range(1, 25).Select(i => NewProduct("p" + i)).Append(NewProduct("t", "Table")));
+        var page = await _service.GetPagingAsync("chair", 3, 10);
+        Assert.Equal((25, 3, 3, 10), (page.TotalFilter, page.TotalPages, page.PageIndex, page.PageSize));
+        Assert.Equal(["Chair"], page.Data.Select(p => p.Name).Distinct());
+        Assert.Equal(5, page.Data.Count);
     }
 
     [Fact]

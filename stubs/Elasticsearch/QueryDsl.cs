@@ -53,9 +53,11 @@ internal static class QueryDsl
             }
             case "query_string":
             {
-                var field = body["default_field"].ToString();
-                var parser = new QueryParser(LuceneVersion.LUCENE_48, field, Analyzer) { AllowLeadingWildcard = true };
-                return TextMatches(scope, field, parser.Parse(body["query"].ToString()));
+                // Without default_field, as Elasticsearch's "*", every field is searched.
+                var field = body["default_field"]?.ToString();
+                var parser = new QueryParser(LuceneVersion.LUCENE_48, field ?? "*", Analyzer) { AllowLeadingWildcard = true };
+                var parsed = parser.Parse(body["query"].ToString());
+                return field != null ? TextMatches(scope, field, parsed) : AnyFieldMatches(scope, parsed);
             }
             case "wildcard":
             {
@@ -170,6 +172,28 @@ internal static class QueryDsl
             return index.Search(query) > 0;
         });
     }
+
+    /// <summary>
+    /// Whether the source matches the Lucene query, each field's values analysed under its path
+    /// and all of them under "*".
+    /// </summary>
+    private static bool AnyFieldMatches(Scope scope, Query query)
+    {
+        var leaves = Leaves(scope.Source, scope.Prefix).ToList();
+        var index = new MemoryIndex();
+        foreach (var field in leaves.GroupBy(leaf => leaf.Path))
+            index.AddField(field.Key, string.Join(" ", field.Select(leaf => Text(leaf.Value))), Analyzer);
+        index.AddField("*", string.Join(" ", leaves.Select(leaf => Text(leaf.Value))), Analyzer);
+        return index.Search(query) > 0;
+    }
+
+    private static IEnumerable<(string Path, JsonNode Value)> Leaves(JsonNode node, string prefix) => node switch
+    {
+        JsonObject source => source.SelectMany(member => Leaves(member.Value, prefix + member.Key + ".")),
+        JsonArray array => array.SelectMany(item => Leaves(item, prefix)),
+        null => [],
+        _ => [(prefix.TrimEnd('.'), node)]
+    };
 
     /// <summary>
     /// Compares as numbers beside a number, else as dates when both read as dates, else as text.
