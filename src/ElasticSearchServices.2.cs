@@ -830,16 +830,21 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                         Slop = GetSlop(type, conditionParam.Operator)
                                     });
                                 }
-                                // Here must_not is inside the nested query. A parent stays when at
-                                // least one nested item matches none of the variants; this differs
-                                // from the no-variant case above.
-                                return new NestedQuery
+                                // As in the no-variant case above, must_not sits outside the
+                                // nested query: a parent is excluded when any item matches a variant.
+                                return new BoolQuery()
                                 {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
-                                        Query = new BoolQuery()
+                                    MustNot = new List<QueryContainer>()
+                                    {
+                                        new NestedQuery
                                         {
-                                            MustNot = allShoulds
+                                            Path = GetNestedPath(firstFieldSortByConditionField),
+                                            Query = new BoolQuery()
+                                            {
+                                                Should = allShoulds
+                                            }
                                         }
+                                    }
                                 };
 
                             }

@@ -52,11 +52,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     if (prop.CustomAttributes.Any())
                     {
                         // Only the first attribute whose type name starts with "Nest" is used, and
-                        // its first named argument is taken as the engine field name. This assumes
-                        // that argument is the name setting; unlike GetFieldName, a first argument
-                        // of Fielddata is not skipped here.
+                        // its first named argument is taken as the engine field name. As in
+                        // GetFieldName, a first argument of Fielddata is skipped.
                         var propFt = prop.CustomAttributes.FirstOrDefault(x => !string.IsNullOrEmpty(x.AttributeType.FullName) && x.AttributeType.FullName.StartsWith("Nest"));
-                        if (propFt == null || propFt.NamedArguments == null || propFt.NamedArguments.Count == 0)
+                        if (propFt == null || propFt.NamedArguments == null || propFt.NamedArguments.Count == 0 ||
+                            propFt.NamedArguments.FirstOrDefault().MemberName == "Fielddata")
                         {
                             lstFieldName.Add(fName);
                         }
