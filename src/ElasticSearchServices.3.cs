@@ -618,7 +618,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                         Query = ElasicSearchHelper.BuildQueryStringWithPrefixSuffix(valueSearch, 1)
                                     }
                                 };
-                                return queryContainer;
+                                break;
                             }
                         }
                         else //tìm search trên multi field
@@ -730,7 +730,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                         Query = ElasicSearchHelper.BuildQueryStringWithPrefixSuffix(valueSearch, 2)
                                     }
                                 };
-                                return queryContainer;
+                                break;
                             }
                         }
                         else //tìm search trên multi field
@@ -839,7 +839,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                         Query = ElasicSearchHelper.BuildQueryStringWithPrefixSuffix(valueSearch, 3)
                                     }
                                 };
-                                return queryContainer;
+                                break;
                             }
                         }
                         else //tìm search trên multi field
