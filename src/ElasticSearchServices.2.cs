@@ -2898,13 +2898,13 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     }
                     else
                     {
-                        // The per-item clauses are built as for In, but with inverted null and
-                        // empty tests. The list is then put under must_not.
+                        // The per-item clauses are built as for In. The list is then put under
+                        // must_not.
                         var shoulds = new List<QueryContainer>();
                         foreach (var itemValue in (IEnumerable)conditionParam.Value)
                         {
-                            // A null item adds an "exists" clause. Under the outer must_not it
-                            // excludes documents that have the field.
+                            // A null item adds a "missing" clause. Under the outer must_not it
+                            // excludes documents that lack the field.
                             if (itemValue == null)
                             {
                                 if (IsNestedField(firstFieldSortByConditionField))
@@ -2914,7 +2914,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                         Path = GetNestedPath(firstFieldSortByConditionField),
                                         Query = new BoolQuery()
                                         {
-                                            Must = new List<QueryContainer>()
+                                            MustNot = new List<QueryContainer>()
                                                 {
                                                     new ExistsQuery()
                                                     {
@@ -2929,7 +2929,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 {
                                     shoulds.Add(new BoolQuery()
                                     {
-                                        Must = new List<QueryContainer>()
+                                        MustNot = new List<QueryContainer>()
                                             {
                                                 new ExistsQuery()
                                                 {
@@ -2945,8 +2945,8 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 var _valueStr = (itemValue ?? string.Empty).ToString();
                                 if (type == typeof(string))
                                 {
-                                    // An empty item adds a "has some term" clause. Under must_not
-                                    // this excludes every document with a non-empty value.
+                                    // An empty item adds an "exists but empty" clause. Under
+                                    // must_not this excludes documents whose value is empty.
                                     if (_valueStr == string.Empty)
                                     {
                                         if (IsNestedField(firstFieldSortByConditionField))
@@ -2957,6 +2957,14 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                                 Query = new BoolQuery()
                                                 {
                                                     Must = new List<QueryContainer>()
+                                                    {
+                                                        new ExistsQuery()
+                                                        {
+                                                            Field = defaultFieldName,
+                                                            Name = defaultFieldName
+                                                        }
+                                                    },
+                                                    MustNot = new List<QueryContainer>()
                                                     {
                                                         new WildcardQuery()
                                                         {
@@ -2973,6 +2981,14 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                             shoulds.Add(new BoolQuery()
                                             {
                                                 Must = new List<QueryContainer>()
+                                                {
+                                                    new ExistsQuery()
+                                                    {
+                                                        Field = defaultFieldName,
+                                                        Name = defaultFieldName
+                                                    }
+                                                },
+                                                MustNot = new List<QueryContainer>()
                                                 {
                                                     new WildcardQuery()
                                                     {

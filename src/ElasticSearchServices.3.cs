@@ -1323,10 +1323,10 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             if (val == null)
                             {
                                 // Under the MustNot below, a null element excludes documents where
-                                // the field exists.
+                                // the field is missing.
                                 listShouldNotIns.Add(new BoolQuery
                                 {
-                                    Must = new List<QueryContainer>
+                                    MustNot = new List<QueryContainer>
                                     {
                                         new ExistsQuery
                                         {
@@ -1343,10 +1343,18 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 if (defaultFieldType == typeof(string) && valueIn == string.Empty)
                                 {
                                     // Under the MustNot below, an empty-string element excludes
-                                    // documents with a non-empty value.
+                                    // documents whose value is present and empty.
                                     listShouldNotIns.Add(new BoolQuery
                                     {
                                         Must = new List<QueryContainer>
+                                        {
+                                            new ExistsQuery
+                                            {
+                                                Field = defaultFieldName,
+                                                Name = defaultFieldName
+                                            }
+                                        },
+                                        MustNot = new List<QueryContainer>
                                         {
                                             new WildcardQuery
                                             {
