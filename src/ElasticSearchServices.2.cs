@@ -2170,9 +2170,9 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     }
                     else
                     {
-                        // Several fields: the value cannot be a DateTime here, since the date
-                        // check ran only for single fields. The cast in the DateTime branch below
-                        // therefore depends on the caller passing a DateTime for such fields.
+                        // Several fields: the date check ran only for single fields, so a
+                        // DateTime field takes the DateTime branch below only for a DateTime
+                        // value; any other value is sent as its text, as for other types.
                         var shoulds = new List<QueryContainer>();
                         foreach (var field in funcListField)
                         {
@@ -2180,7 +2180,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             // directly in the dictionaries.
                             var fName = dicFieldName[field];
                             var eType = dicFieldType[field];
-                            if (eType == typeof(DateTime))
+                            if (eType == typeof(DateTime) && conditionParam.Value is DateTime)
                             {
                                 shoulds.Add(IsNestedField(field) ? new NestedQuery
                                     {
@@ -2253,7 +2253,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             var fName = dicFieldName[field];
                             var eType = dicFieldType[field];
-                            if (eType == typeof(DateTime))
+                            if (eType == typeof(DateTime) && conditionParam.Value is DateTime)
                             {
                                 shoulds.Add(IsNestedField(field) ? new NestedQuery
                                     {
@@ -2383,7 +2383,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             var fName = dicFieldName[field];
                             var eType = dicFieldType[field];
-                            if (eType == typeof(DateTime))
+                            if (eType == typeof(DateTime) && conditionParam.Value is DateTime)
                             {
                                 shoulds.Add(IsNestedField(field) ? new NestedQuery
                                     {
@@ -2541,7 +2541,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             var fName = dicFieldName[field];
                             var eType = dicFieldType[field];
-                            if (eType == typeof(DateTime))
+                            if (eType == typeof(DateTime) && conditionParam.Value is DateTime)
                             {
                                 shoulds.Add(IsNestedField(field) ? new NestedQuery
                                     {
