@@ -3250,7 +3250,8 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     return boolNotQuery;
 
                 // ExistsProp ignores the value; it also bypassed the null-value type check above.
-                // With several fields, any field being present is enough.
+                // With several fields, any field being present is enough. A nested field is
+                // looked up inside its nested objects.
                 case OperatorType.ExistsProp:
                     if (isSingle)
                     {
@@ -3258,7 +3259,12 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             Must = new List<QueryContainer>()
                                     {
-                                        new ExistsQuery()
+                                        IsNestedField(firstFieldSortByConditionField) ? new NestedQuery
+                                        {
+                                            Path = GetNestedPath(firstFieldSortByConditionField),
+                                            Query = new ExistsQuery { Field = defaultFieldName }
+                                        }
+                                        : new ExistsQuery()
                                         {
                                             Field = defaultFieldName
                                         }
@@ -3276,7 +3282,12 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             Must = new List<QueryContainer>()
                                 {
-                                    new ExistsQuery()
+                                    IsNestedField(field) ? new NestedQuery
+                                    {
+                                        Path = GetNestedPath(field),
+                                        Query = new ExistsQuery { Field = fieldName }
+                                    }
+                                    : new ExistsQuery()
                                     {
                                         Field = fieldName
                                     }
@@ -3296,7 +3307,12 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             MustNot = new List<QueryContainer>()
                                     {
-                                        new ExistsQuery()
+                                        IsNestedField(firstFieldSortByConditionField) ? new NestedQuery
+                                        {
+                                            Path = GetNestedPath(firstFieldSortByConditionField),
+                                            Query = new ExistsQuery { Field = defaultFieldName }
+                                        }
+                                        : new ExistsQuery()
                                         {
                                             Field = defaultFieldName
                                         }
@@ -3314,7 +3330,12 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             MustNot = new List<QueryContainer>()
                                 {
-                                    new ExistsQuery()
+                                    IsNestedField(field) ? new NestedQuery
+                                    {
+                                        Path = GetNestedPath(field),
+                                        Query = new ExistsQuery { Field = fieldName }
+                                    }
+                                    : new ExistsQuery()
                                     {
                                         Field = fieldName
                                     }
