@@ -1397,9 +1397,8 @@ namespace TORDAREL.Core.ElasticSearch.Services
 
                             if (eType == typeof(string))
                             {
-                                // The companion fields are looked up from the first listed field,
-                                // and that same tuple is then used for every listed string field.
-                                var _fullTextField = GetEscapeTermFullTextField(firstFieldSortByConditionField);
+                                // Each listed string field is searched beside its own companion fields.
+                                var _fullTextField = GetEscapeTermFullTextField(field);
 
                                 if (IsNestedField(field))
                                 {
@@ -1692,9 +1691,8 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             var eType = dicFieldType[field];
                             if (eType == typeof(string))
                             {
-                                // As with StartWith, the companion-field tuple comes from the
-                                // first listed field.
-                                var _fullTextField = GetEscapeTermFullTextField(firstFieldSortByConditionField);
+                                // As with StartWith, each field's own companion fields.
+                                var _fullTextField = GetEscapeTermFullTextField(field);
 
                                 if (IsNestedField(field))
                                 {
@@ -1982,9 +1980,8 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             var eType = dicFieldType[field];
                             if (eType == typeof(string))
                             {
-                                // As with StartWith, the companion-field tuple comes from the
-                                // first listed field.
-                                var _fullTextField = GetEscapeTermFullTextField(firstFieldSortByConditionField);
+                                // As with StartWith, each field's own companion fields.
+                                var _fullTextField = GetEscapeTermFullTextField(field);
 
                                 if (IsNestedField(field))
                                 {

@@ -624,8 +624,8 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         else //tìm search trên multi field
                         {
                             // Each listed field gets its own query-string clause, so a match on
-                            // any field satisfies the condition. The escape fields still come from
-                            // the first listed field.
+                            // any field satisfies the condition, beside that field's own escape
+                            // fields.
                             foreach (var key in dicFields.Keys)
                             {
                                 if (string.IsNullOrEmpty(key))
@@ -641,7 +641,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 }));
                                 if (type == typeof(string))
                                 {
-                                    var fieldEscapes = GetEscapeTermFullTextField(fieldNameOrigin);
+                                    var fieldEscapes = GetEscapeTermFullTextField(key);
                                     if (fieldEscapes != null)
                                     {
                                         if (!string.IsNullOrEmpty(fieldEscapes.Item1))
@@ -750,7 +750,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 }));
                                 if (type == typeof(string))
                                 {
-                                    var fieldEscapes = GetEscapeTermFullTextField(fieldNameOrigin);
+                                    var fieldEscapes = GetEscapeTermFullTextField(key);
                                     if (fieldEscapes != null)
                                     {
                                         if (!string.IsNullOrEmpty(fieldEscapes.Item1))
@@ -859,7 +859,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 }));
                                 if (type == typeof(string))
                                 {
-                                    var fieldEscapes = GetEscapeTermFullTextField(fieldNameOrigin);
+                                    var fieldEscapes = GetEscapeTermFullTextField(key);
                                     if (fieldEscapes != null)
                                     {
                                         if (!string.IsNullOrEmpty(fieldEscapes.Item1))
