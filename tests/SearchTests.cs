@@ -31,10 +31,10 @@ public class SearchTests
     private async Task Seed()
     {
         await _service.BulkAsync([
-            NewProduct("p1", "Ghế văn phòng", "GVP-01", 5, 120.5, new DateTime(2024, 1, 10), new Item { Sku = "A1", Qty = 2 }, new Item { Sku = "B2", Qty = 9 }),
+            NewProduct("p1", "Ghế văn phòng", "GVP-01", 5, 120.5, new DateTime(2024, 1, 10), new Item { Sku = "A1", Qty = 2, Note = "giòn", NoteFulltext = "gion" }, new Item { Sku = "B2", Qty = 9 }),
             NewProduct("p2", "Bàn gỗ", "BG-02", 12, 300, new DateTime(2024, 2, 20), new Item { Sku = "A1", Qty = 7 }),
             NewProduct("p3", "Office Chair", null, 0, 80, new DateTime(2024, 3, 5)),
-            NewProduct("p4", "", "OF-4", 20, 15, new DateTime(2023, 12, 31), new Item { Sku = "C3", Qty = 1 })
+            NewProduct("p4", "", "OF-4", 20, 15, new DateTime(2023, 12, 31), new Item { Sku = "C3", Qty = 1, Note = "" })
         ]);
     }
 
@@ -121,6 +121,8 @@ public class SearchTests
         Assert.Equal(["p3", "p4"], await Find("Quantity", OperatorType.NotIn, new[] { 5, 12 }));
         Assert.Equal(["p1", "p4"], await Find("Code", OperatorType.In, new[] { "GVP-01", "OF-4" }));
         Assert.Equal(["p2", "p3"], await Find("Code", OperatorType.NotIn, new[] { "GVP-01", "OF-4" }));
+        Assert.Equal(["p1", "p2"], await Find("Code", OperatorType.NotIn, new[] { null, "OF-4" }));
+        Assert.Equal(["p1", "p2", "p3"], await Find("Name", OperatorType.NotIn, new[] { "" }));
     }
 
     [Fact]
@@ -150,6 +152,7 @@ public class SearchTests
         await Seed();
         Assert.Equal(["p3", "p4"], await Find("Name,Code", OperatorType.Contain, "of"));
         Assert.Equal(["p1", "p3", "p4"], await Find("Name,NameFulltext", OperatorType.NotEqual, "Ban go"));
+        Assert.Equal(["p1", "p4"], await Find("Code,CreatedDate", OperatorType.Lower, "2024-02-01"));
         await _service.AddAsync(NewProduct("p5", "", null, 1, 1, DateTime.Today));
         Assert.Equal(["p1", "p2", "p3", "p4", "p5"], await Find("Code,Name", OperatorType.NotEqual, null));
         Assert.Equal(["p1", "p2", "p3", "p4"], await Find("Code,Name", OperatorType.NotEqual, ""));
@@ -160,6 +163,8 @@ public class SearchTests
     {
         await Seed();
         Assert.Equal(["p4"], await Find("nested_Items.Sku", OperatorType.Equal, "C3"));
+        Assert.Equal(["p1"], await Find("nested_Items.Note", OperatorType.Equal, "gion"));
+        Assert.Equal(["p2", "p3", "p4"], await Find("nested_Items.Note", OperatorType.NotEqual, "giòn"));
         Assert.Equal(["p2"], await Find(Group(LogicType.And,
             Condition("nested_Items.Sku", OperatorType.Equal, "A1"),
             Condition("nested_Items.Qty", OperatorType.Greater, 5))));
@@ -175,6 +180,21 @@ public class SearchTests
         Assert.Equal(["p1"], await Find(Group(LogicType.And,
             Condition("nested_Items.Qty", OperatorType.Equal, 9),
             Condition("nested_Items.Note,nested_Items.Sku", OperatorType.Contain, "2"))));
+        Assert.Empty(await Find(Group(LogicType.And,
+            Condition("nested_Items.Sku", OperatorType.Equal, "B2"),
+            Condition("nested_Items.Qty", OperatorType.StartWith, "2"))));
+        Assert.Equal(["p2", "p4"], await Find(Group(LogicType.Or,
+            Condition("nested_Items.Sku", OperatorType.Equal, "C3"),
+            Condition("nested_Items.Qty", OperatorType.EndWith, "7"))));
+        Assert.Equal(["p3"], await Find(Group(LogicType.Not,
+            Condition("nested_Items.Sku", OperatorType.Equal, "A1"),
+            Condition("nested_Items.Qty", OperatorType.Contain, "1"))));
+        Assert.Equal(["p1", "p4"], await Find(Group(LogicType.And,
+            Condition("nested_Items.Qty", OperatorType.Greater, 0),
+            Condition("nested_Items.Note", OperatorType.NotIn, new string[] { null }))));
+        Assert.Equal(["p1", "p2"], await Find(Group(LogicType.And,
+            Condition("nested_Items.Qty", OperatorType.Greater, 0),
+            Condition("nested_Items.Note", OperatorType.NotIn, new[] { "" }))));
     }
 
     [Fact]

@@ -7,7 +7,9 @@ namespace Tests;
 public class Item
 {
     public string Sku { get; set; }
+    [Text(Fielddata = true)]
     public string Note { get; set; }
+    public string NoteFulltext { get; set; }
     public int Qty { get; set; }
 }
 
