@@ -431,6 +431,7 @@ public abstract partial class ElasticSearchServices<T> : Disposable, IElasticSea
 				// Nested fields are split out only when more than one nested field appears across
 				// the whole group. With zero or one, every condition goes through
 				// BuildConditionParam unchanged.
+				var conditionParams = groupConditionParam.ConditionParams;
 				if (numberNestedField > 1)
 				{
 					var lstParam = new List<ConditionParam>();
@@ -468,10 +469,9 @@ public abstract partial class ElasticSearchServices<T> : Disposable, IElasticSea
 						}
 					}
 
-					// This overwrites the caller's group in place, so the request object no longer
-					// holds the nested fields after this call. A second call with the same object
-					// therefore sees only the plain fields.
-					groupConditionParam.ConditionParams = lstParam;
+					// Only the plain-field conditions are left for the loop below; the caller's
+					// group keeps all of its conditions.
+					conditionParams = lstParam;
 
 					//gom nhóm theo pathNested
 					var groupedNestedConditions = lstNestedParam
@@ -491,7 +491,7 @@ public abstract partial class ElasticSearchServices<T> : Disposable, IElasticSea
                 // After a split this loops only over the plain-field conditions; nested ones were
                 // already added above. Conditions for which BuildConditionParam returns null are
                 // dropped.
-                foreach (var conditionParam in groupConditionParam.ConditionParams)
+                foreach (var conditionParam in conditionParams)
                 {
 					var container = BuildConditionParam(conditionParam);
 					if (container != null)

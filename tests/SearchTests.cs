@@ -165,9 +165,11 @@ public class SearchTests
         Assert.Equal(["p4"], await Find("nested_Items.Sku", OperatorType.Equal, "C3"));
         Assert.Equal(["p1"], await Find("nested_Items.Note", OperatorType.Equal, "gion"));
         Assert.Equal(["p2", "p3", "p4"], await Find("nested_Items.Note", OperatorType.NotEqual, "giòn"));
-        Assert.Equal(["p2"], await Find(Group(LogicType.And,
+        var sameItem = Group(LogicType.And,
             Condition("nested_Items.Sku", OperatorType.Equal, "A1"),
-            Condition("nested_Items.Qty", OperatorType.Greater, 5))));
+            Condition("nested_Items.Qty", OperatorType.Greater, 5));
+        Assert.Equal(["p2"], await Find(sameItem));
+        Assert.Equal(["p2"], await Find(sameItem));
         Assert.Equal(["p1"], await Find(Group(LogicType.And,
             Condition("nested_Items.Sku", OperatorType.Equal, "A1"),
             Condition("nested_Items.Qty", OperatorType.OutRange, new RangeValue { Start = 3, End = 8 }))));
