@@ -292,7 +292,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
             {
                 return 0;
             }
-            return 3;
+            return Slop;
         }
 
         private bool IsNestedField(string field)
