@@ -2157,12 +2157,12 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 {
                                     Path = GetNestedPath(firstFieldSortByConditionField),
                                     Query = new QueryContainerDescriptor<T>().DateRange(x =>
-                                  x.Field(defaultFieldName).GreaterThan((string) valueSearch))
+                                  x.Field(defaultFieldName).GreaterThan(valueSearch))
                                 };
                             }
 
                             return new QueryContainerDescriptor<T>().DateRange(x =>
-                                x.Field(defaultFieldName).GreaterThan((string) valueSearch));
+                                x.Field(defaultFieldName).GreaterThan(valueSearch));
                         };
                     }
                     else
@@ -2195,10 +2195,10 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                     {
                                         Path = GetNestedPath(field),
                                         Query = new QueryContainerDescriptor<T>().DateRange(x => x
-                                            .Field(fName).GreaterThan((string) valueSearch))
+                                            .Field(fName).GreaterThan(valueSearch))
                                     }
                                     : new QueryContainerDescriptor<T>().DateRange(x =>
-                                        x.Field(fName).GreaterThan((string) valueSearch)));
+                                        x.Field(fName).GreaterThan(valueSearch)));
                             }
                         }
 
@@ -2235,12 +2235,12 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 {
                                     Path = GetNestedPath(firstFieldSortByConditionField),
                                     Query = new QueryContainerDescriptor<T>().DateRange(x =>
-                                     x.Field(defaultFieldName).GreaterThanOrEquals((string) valueSearch))
+                                     x.Field(defaultFieldName).GreaterThanOrEquals(valueSearch))
                                 };
                             }
 
                             return new QueryContainerDescriptor<T>().DateRange(x =>
-                                    x.Field(defaultFieldName).GreaterThanOrEquals((string) valueSearch));
+                                    x.Field(defaultFieldName).GreaterThanOrEquals(valueSearch));
                         };
                     }
                     else
@@ -2268,10 +2268,10 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                     {
                                         Path = GetNestedPath(field),
                                         Query = new QueryContainerDescriptor<T>().DateRange(x => x
-                                            .Field(fName).GreaterThanOrEquals((string) valueSearch))
+                                            .Field(fName).GreaterThanOrEquals(valueSearch))
                                     }
                                     : new QueryContainerDescriptor<T>().DateRange(x =>
-                                        x.Field(fName).GreaterThanOrEquals((string) valueSearch)));
+                                        x.Field(fName).GreaterThanOrEquals(valueSearch)));
                             }
                         }
 
@@ -2365,12 +2365,12 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 {
                                     Path = GetNestedPath(firstFieldSortByConditionField),
                                     Query = new QueryContainerDescriptor<T>().TermRange(x =>
-                                      x.Field(defaultFieldName).LessThan((string) valueSearch))
+                                      x.Field(defaultFieldName).LessThan(valueSearch))
                                 };
                             }
 
                             return new QueryContainerDescriptor<T>().TermRange(x =>
-                                      x.Field(defaultFieldName).LessThan((string) valueSearch));
+                                      x.Field(defaultFieldName).LessThan(valueSearch));
                         };
                     }
                     else
@@ -2433,10 +2433,10 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                     {
                                         Path = GetNestedPath(field),
                                         Query = new QueryContainerDescriptor<T>().TermRange(x =>
-                                            x.Field(fName).LessThan((string) valueSearch))
+                                            x.Field(fName).LessThan(valueSearch))
                                     }
                                     : new QueryContainerDescriptor<T>().TermRange(x =>
-                                        x.Field(fName).LessThan((string) valueSearch)));
+                                        x.Field(fName).LessThan(valueSearch)));
                             }
                         }
 
@@ -2523,12 +2523,12 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 {
                                     Path = GetNestedPath(firstFieldSortByConditionField),
                                     Query = new QueryContainerDescriptor<T>().TermRange(x => x.Field(defaultFieldName)
-                                        .LessThanOrEquals((string) valueSearch))
+                                        .LessThanOrEquals(valueSearch))
                                 };
                             }
 
                             return new QueryContainerDescriptor<T>().TermRange(x => x.Field(defaultFieldName)
-                                .LessThanOrEquals((string) valueSearch));
+                                .LessThanOrEquals(valueSearch));
                         };
                     }
                     else
@@ -2589,10 +2589,10 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                     {
                                         Path = GetNestedPath(field),
                                         Query = new QueryContainerDescriptor<T>().TermRange(x => x
-                                            .Field(fName).LessThanOrEquals((string) valueSearch))
+                                            .Field(fName).LessThanOrEquals(valueSearch))
                                     }
                                     : new QueryContainerDescriptor<T>().TermRange(x =>
-                                        x.Field(fName).LessThanOrEquals((string) valueSearch)));
+                                        x.Field(fName).LessThanOrEquals(valueSearch)));
                             }
                         }
 
