@@ -2307,8 +2307,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             // Integer parsing uses the current culture. A value such as "12.5"
                             // fails and the whole condition is dropped (null). For example, "42"
                             // gives field < 42.
-                            var flag = long.TryParse(valueSearch, out var valueLongSearch);
-                            if (flag)
+                            if (long.TryParse(valueSearch, out var valueLongSearch))
                             {
                                 if (IsNestedField(firstFieldSortByConditionField))
                                 {
@@ -2333,8 +2332,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             // decimal fields are compared as double, so values beyond double
                             // precision are rounded before the comparison.
-                            var flag = double.TryParse(valueSearch, out var valueDoubleSearch);
-                            if (flag)
+                            if (double.TryParse(valueSearch, out var valueDoubleSearch))
                             {
                                 if (IsNestedField(firstFieldSortByConditionField))
                                 {
@@ -2398,8 +2396,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 // In the multi-field form, a value that fails to parse only drops
                                 // that field's clause. If every field is dropped, the outer should
                                 // is left empty.
-                                var flag = long.TryParse(valueSearch, out var valueLongSearch);
-                                if (flag)
+                                if (long.TryParse(valueSearch, out var valueLongSearch))
                                 {
                                     shoulds.Add(IsNestedField(field) ? new NestedQuery
                                         {
@@ -2414,8 +2411,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             }
                             else if (eType == typeof(float) || eType == typeof(double) || eType == typeof(decimal))
                             {
-                                var flag = double.TryParse(valueSearch, out var valueDoubleSearch);
-                                if (flag)
+                                if (double.TryParse(valueSearch, out var valueDoubleSearch))
                                 {
                                     shoulds.Add(IsNestedField(field) ? new NestedQuery
                                         {
@@ -2469,8 +2465,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             // For example, "100" gives field <= 100. Text that is not a whole
                             // number drops the condition.
-                            var flag = long.TryParse(valueSearch, out var valueLongSearch);
-                            if (flag)
+                            if (long.TryParse(valueSearch, out var valueLongSearch))
                             {
                                 if (IsNestedField(firstFieldSortByConditionField))
                                 {
@@ -2493,8 +2488,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         }
                         else if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))
                         {
-                            var flag = double.TryParse(valueSearch, out var valueDoubleSearch);
-                            if (flag)
+                            if (double.TryParse(valueSearch, out var valueDoubleSearch))
                             {
                                 if (IsNestedField(firstFieldSortByConditionField))
                                 {
@@ -2555,8 +2549,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             {
                                 // Fields whose bound fails to parse are left out of the OR without
                                 // failing the whole condition.
-                                var flag = long.TryParse(valueSearch, out var valueLongSearch);
-                                if (flag)
+                                if (long.TryParse(valueSearch, out var valueLongSearch))
                                 {
                                     shoulds.Add(IsNestedField(field) ? new NestedQuery
                                         {
@@ -2570,8 +2563,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             }
                             else if (eType == typeof(float) || eType == typeof(double) || eType == typeof(decimal))
                             {
-                                var flag = double.TryParse(valueSearch, out var valueDoubleSearch);
-                                if (flag)
+                                if (double.TryParse(valueSearch, out var valueDoubleSearch))
                                 {
                                     shoulds.Add(IsNestedField(field) ? new NestedQuery
                                         {
@@ -3046,9 +3038,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     {
                         if (type == typeof(short) || type == typeof(int) || type == typeof(long))
                         {
-                            var valueStart = 0L;
-                            var flag = long.TryParse(rangeValue.Start.ToString(), out valueStart);
-                            if (flag)
+                            if (long.TryParse(rangeValue.Start.ToString(), out var valueStart))
                             {
                                 rangeShoulds.Add(new QueryContainerDescriptor<T>().LongRange(x =>
                                     x.Field(defaultFieldName).GreaterThanOrEquals(valueStart)));
@@ -3056,9 +3046,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         }
                         else if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))
                         {
-                            double valueStart = 0;
-                            var flag = double.TryParse(rangeValue.Start.ToString(), out valueStart);
-                            if (flag)
+                            if (double.TryParse(rangeValue.Start.ToString(), out var valueStart))
                             {
                                 rangeShoulds.Add(new QueryContainerDescriptor<T>().Range(x =>
                                   x.Field(defaultFieldName).GreaterThanOrEquals(valueStart)));
@@ -3077,9 +3065,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     {
                         if (type == typeof(short) || type == typeof(int) || type == typeof(long))
                         {
-                            long valueEnd;
-                            var flag = long.TryParse(rangeValue.End.ToString(), out valueEnd);
-                            if (flag)
+                            if (long.TryParse(rangeValue.End.ToString(), out var valueEnd))
                             {
                                 rangeShoulds.Add(new QueryContainerDescriptor<T>().LongRange(x =>
                                    x.Field(defaultFieldName).LessThanOrEquals(valueEnd)));
@@ -3087,9 +3073,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         }
                         else if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))
                         {
-                            double valueEnd;
-                            var flag = double.TryParse(rangeValue.End.ToString(), out valueEnd);
-                            if (flag)
+                            if (double.TryParse(rangeValue.End.ToString(), out var valueEnd))
                             {
                                 rangeShoulds.Add(new QueryContainerDescriptor<T>().Range(x =>
                                    x.Field(defaultFieldName).LessThanOrEquals(valueEnd)));
@@ -3177,9 +3161,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     {
                         if (type == typeof(short) || type == typeof(int) || type == typeof(long))
                         {
-                            long outValueStart;
-                            var flag = long.TryParse(outRangeValue.Start.ToString(), out outValueStart);
-                            if (flag)
+                            if (long.TryParse(outRangeValue.Start.ToString(), out var outValueStart))
                             {
                                 notRangeShoulds.Add(new QueryContainerDescriptor<T>().LongRange(x =>
                                    x.Field(defaultFieldName).LessThan(outValueStart)));
@@ -3187,9 +3169,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         }
                         else if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))
                         {
-                            double outValueStart;
-                            var flag = double.TryParse(outRangeValue.Start.ToString(), out outValueStart);
-                            if (flag)
+                            if (double.TryParse(outRangeValue.Start.ToString(), out var outValueStart))
                             {
                                 notRangeShoulds.Add(new QueryContainerDescriptor<T>().Range(x =>
                                     x.Field(defaultFieldName).LessThan(outValueStart)));
@@ -3206,9 +3186,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     {
                         if (type == typeof(short) || type == typeof(int) || type == typeof(long))
                         {
-                            long outValueEnd;
-                            var flag = long.TryParse(outRangeValue.End.ToString(), out outValueEnd);
-                            if (flag)
+                            if (long.TryParse(outRangeValue.End.ToString(), out var outValueEnd))
                             {
                                 notRangeShoulds.Add(new QueryContainerDescriptor<T>().LongRange(x =>
                                     x.Field(defaultFieldName).GreaterThan(outValueEnd)));
@@ -3216,9 +3194,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         }
                         else if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))
                         {
-                            double outValueEnd;
-                            var flag = double.TryParse(outRangeValue.End.ToString(), out outValueEnd);
-                            if (flag)
+                            if (double.TryParse(outRangeValue.End.ToString(), out var outValueEnd))
                             {
                                 notRangeShoulds.Add(new QueryContainerDescriptor<T>().Range(x =>
                                     x.Field(defaultFieldName).GreaterThan(outValueEnd)));
