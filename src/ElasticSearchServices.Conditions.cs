@@ -76,16 +76,16 @@ namespace TORDAREL.Core.ElasticSearch.Services
                 // they ignore the value.
                 if (dicFieldType.Any() && conditionParam.Operator != OperatorType.ExistsProp && conditionParam.Operator != OperatorType.NotExistsProp)
                 {
-                    bool flag = false;
+                    bool hasNonNullableField = false;
                     foreach (var item in dicFieldType)
                     {
                         if (item.Value != typeof(string) && Nullable.GetUnderlyingType(item.Value) == null)
                         {
-                            flag = true;
+                            hasNonNullableField = true;
                             break;
                         }
                     }
-                    if (flag)
+                    if (hasNonNullableField)
                     {
                         return null;
                     }

@@ -65,13 +65,13 @@ namespace TORDAREL.Core.ElasticSearch.Services
                 foreach (var field in listFieldAttributes)
                 {
                     var nameField = GetFieldName(field);
-                    var typeName = GetFieldType(field);
-                    if (typeName == null || string.IsNullOrEmpty(nameField))
+                    var fieldType = GetFieldType(field);
+                    if (fieldType == null || string.IsNullOrEmpty(nameField))
                     {
                         continue;
                     }
                     dicFields.Add(field, nameField);
-                    dicFieldTypes.Add(field, typeName);
+                    dicFieldTypes.Add(field, fieldType);
                 }
                 //trong trường hợp value = NULL và operator khác Equal, NotEqual
                 //hoặc value = NULL và nhiều field và field không phải kiểu string hoặc non nullable value type
@@ -97,7 +97,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                 if (nestedConditionParam.Value == null
                     && dicFieldTypes.Any())
                 {
-                    var checkMultiFieldHasNull = false;
+                    var hasNonNullableField = false;
                     // Nullable.GetUnderlyingType returns null for every non-Nullable type,
                     // including reference types other than string. So a null value is accepted
                     // only when every listed field is a string or a Nullable<T>. One int, DateTime
@@ -107,18 +107,18 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         if (field.Value != typeof(string)
                             && Nullable.GetUnderlyingType(field.Value) == null)
                         {
-                            checkMultiFieldHasNull = true;
+                            hasNonNullableField = true;
                             break;
                         }
                     }
-                    if (checkMultiFieldHasNull)
+                    if (hasNonNullableField)
                     {
                         continue;
                     }
                 }
 
                 //kiểm tra tìm trên multi field
-                var checkMultiFields = listFieldAttributes.Length == 1;
+                var isSingle = listFieldAttributes.Length == 1;
                 // A null value becomes the empty string here. From this point, the null and
                 // empty-string branches must test nestedConditionParam.Value, not valueSearch, to
                 // tell the two apart.
@@ -126,7 +126,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                 switch (nestedConditionParam.Operator)
                 {
                     case OperatorType.Equal:
-                        if (checkMultiFields)
+                        if (isSingle)
                         {
                             //trường hợp value null
                             if (nestedConditionParam.Value == null)
@@ -348,7 +348,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
 
                     case OperatorType.NotEqual:
                         //kiểm tra tìm trên multi field
-                        if (checkMultiFields)
+                        if (isSingle)
                         {
                             // A null value with NotEqual requires the field to exist, which is the
                             // complement of Equal null.
@@ -565,7 +565,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         //trường hợp value == something
                         valueSearch.NonUnicode();
                         //kiểm tra tìm trên multi field
-                        if (checkMultiFields)
+                        if (isSingle)
                         {
                             // The argument 1 passed to BuildQueryStringWithPrefixSuffix selects
                             // the StartWith form. Every variant in this case, including escape
@@ -678,7 +678,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         //trường hợp value == something
                         valueSearch.NonUnicode();
                         //kiểm tra tìm trên multi field
-                        if (checkMultiFields)
+                        if (isSingle)
                         {
                             // The argument 2 passed to BuildQueryStringWithPrefixSuffix selects
                             // the EndWith form. All variants in this case share it.
@@ -787,7 +787,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         //trường hợp value == something
                         valueSearch.NonUnicode();
                         //kiểm tra tìm trên multi field
-                        if (checkMultiFields)
+                        if (isSingle)
                         {
                             // The argument 3 passed to BuildQueryStringWithPrefixSuffix selects
                             // the Contain form. All variants in this case share it.
@@ -894,7 +894,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
 
                     case OperatorType.Greater:
                         //kiểm tra tìm trên multi field
-                        if (checkMultiFields)
+                        if (isSingle)
                         {
                             // DateTime fields pass the raw value text to the date range unparsed.
                             // Its format must be one the index's date mapping accepts.
@@ -989,7 +989,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
 
                     case OperatorType.GreaterThanEqual:
                         //kiểm tra tìm trên multi field
-                        if (checkMultiFields)
+                        if (isSingle)
                         {
                             if (defaultFieldType == typeof(DateTime))
                             {
@@ -1072,7 +1072,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
 
                     case OperatorType.Lower:
                         //kiểm tra tìm trên multi field
-                        if (checkMultiFields)
+                        if (isSingle)
                         {
                             if (defaultFieldType == typeof(DateTime))
                             {
@@ -1156,7 +1156,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
 
                     case OperatorType.LowerThanEqual:
                         //kiểm tra tìm trên multi field
-                        if (checkMultiFields)
+                        if (isSingle)
                         {
                             if (defaultFieldType == typeof(DateTime))
                             {
