@@ -25,23 +25,23 @@ namespace TORDAREL.Core.ElasticSearch.Services
             // below only guards the contract. An input such as "a,,b" does yield an empty entry;
             // GetFieldName/GetFieldType then decide whether the whole condition is rejected at the
             // loop below.
-            var funcListField = conditionParam.Field.Split(new[] { ',', ';' });
-            if (funcListField.Length == 0)
+            var fields = conditionParam.Field.Split(new[] { ',', ';' });
+            if (fields.Length == 0)
                 return null;
             // The first listed field decides the type and name used by all single-field branches,
             // and by the In, NotIn, range and date-range branches even when several fields are
             // listed.
-            var firstFieldSortByConditionField = funcListField.First();
+            var firstField = fields.First();
 
-            var defaultFieldName = GetFieldName(firstFieldSortByConditionField);
+            var defaultFieldName = GetFieldName(firstField);
 
-            var type = GetFieldType(firstFieldSortByConditionField);
+            var type = GetFieldType(firstField);
             Dictionary<string, string> dicFieldName = new Dictionary<string, string>();
             Dictionary<string, Type> dicFieldType = new Dictionary<string, Type>();
             // Every listed field must resolve to both a name and a type, otherwise the whole
             // condition is dropped, not just that field. Listing the same field twice makes
             // Dictionary.Add throw, because both dictionaries are keyed by the raw field text.
-            foreach (var field in funcListField)
+            foreach (var field in fields)
             {
                 var name = GetFieldName(field);
                 var eType = GetFieldType(field);
@@ -93,7 +93,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
             }
             // Single-field and multi-field conditions are validated differently below. Every
             // operator branch then forks on this flag again.
-            bool isSingle = funcListField.Length == 1;
+            bool isSingle = fields.Length == 1;
 
             if (isSingle)
             {
@@ -138,11 +138,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             // Missing-field test: must_not exists. Inside a nested query this
                             // matches parents having at least one nested item without the field.
                             // Parents with no nested items at all do not match.
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new BoolQuery()
                                     {
                                         MustNot = new List<QueryContainer>()
@@ -176,11 +176,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             // the method returns earlier, so only a real "" reaches here.
                             if (valueSearch == string.Empty)
                             {
-                                if (IsNestedField(firstFieldSortByConditionField))
+                                if (IsNestedField(firstField))
                                 {
                                     return new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new BoolQuery()
                                         {
                                             Must = new List<QueryContainer>()
@@ -229,15 +229,15 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             // the accent-free value, Item2 with the escaped value, and Item3 with
                             // the escaped accent-free value. An empty item is skipped, and a null
                             // result means only the main field is searched.
-                            var _fullTextField = GetEscapeTermFullTextField(firstFieldSortByConditionField);
+                            var _fullTextField = GetEscapeTermFullTextField(firstField);
 
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 if (_fullTextField == null)
                                 {
                                     return new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new MatchPhraseQuery()
                                         {
                                             Field = defaultFieldName,
@@ -299,7 +299,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                     // item.
                                     return new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new BoolQuery()
                                         {
                                             Should = allShoulds
@@ -376,11 +376,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             // Non-string, non-null values are matched as a phrase of their
                             // ToString() text. The result therefore depends on the current
                             // culture's formatting of numbers and similar values.
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new MatchPhraseQuery()
                                     {
                                         Field = defaultFieldName,
@@ -406,7 +406,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         // handling per field mirror the single-field rules above, but use each
                         // field's own name and type.
                         var shoulds = new List<QueryContainer>();
-                        foreach (var field in funcListField)
+                        foreach (var field in fields)
                         {
                             // Empty entries from splitting (as in "a,,b") are skipped here, if
                             // they got past the name and type checks at the top.
@@ -690,11 +690,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         if (conditionParam.Value == null)
                         {
                             // "Not null" on a nested field: some nested item must carry the field.
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new BoolQuery()
                                     {
                                         Must = new List<QueryContainer>()
@@ -727,11 +727,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             // term. A document whose field is missing does not match this clause.
                             if (valueSearch == string.Empty)
                             {
-                                if (IsNestedField(firstFieldSortByConditionField))
+                                if (IsNestedField(firstField))
                                 {
                                     return new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new BoolQuery()
                                         {
                                             Must = new List<QueryContainer>()
@@ -761,9 +761,9 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 };
                             }
 
-                            var _fullTextField = GetEscapeTermFullTextField(firstFieldSortByConditionField);
+                            var _fullTextField = GetEscapeTermFullTextField(firstField);
 
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 if (_fullTextField == null)
                                 {
@@ -776,7 +776,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                     {
                                         new NestedQuery()
                                         {
-                                            Path = GetNestedPath(firstFieldSortByConditionField),
+                                            Path = GetNestedPath(firstField),
                                             Query = new MatchPhraseQuery()
                                             {
                                                 Field = defaultFieldName,
@@ -838,7 +838,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                     {
                                         new NestedQuery
                                         {
-                                            Path = GetNestedPath(firstFieldSortByConditionField),
+                                            Path = GetNestedPath(firstField),
                                             Query = new BoolQuery()
                                             {
                                                 Should = allShoulds
@@ -920,7 +920,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             // Non-string values are excluded by their ToString() phrase, with the
                             // same nested placement as the no-variant string case.
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new BoolQuery()
                                 {
@@ -928,7 +928,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 {
                                     new NestedQuery()
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new MatchPhraseQuery()
                                         {
                                             Field = defaultFieldName,
@@ -961,7 +961,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         // NotEqual over several fields builds one clause per field and ORs them,
                         // so the document passes when any listed field passes its own clause.
                         var shoulds = new List<QueryContainer>();
-                        foreach (var field in funcListField)
+                        foreach (var field in fields)
                         {
                             if (string.IsNullOrEmpty(field))
                                 continue;
@@ -1251,15 +1251,15 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             // Companion fields get the same text forms as in Equal, each formatted
                             // with the same mode: the accent-free, escaped, and escaped
                             // accent-free text.
-                            var _fullTextField = GetEscapeTermFullTextField(firstFieldSortByConditionField);
+                            var _fullTextField = GetEscapeTermFullTextField(firstField);
 
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 if (_fullTextField == null)
                                 {
                                     return new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new QueryStringQuery
                                         {
                                             DefaultField = defaultFieldName,
@@ -1302,7 +1302,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 }
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new BoolQuery()
                                     {
                                         Should = allShoulds
@@ -1365,11 +1365,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             // Non-string fields use the raw ToString() text in query_string.
                             // Characters that query_string treats as syntax reach the engine as
                             // given, unless the helper handles them.
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new QueryStringQuery
                                     {
                                         DefaultField = defaultFieldName,
@@ -1388,7 +1388,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     {
                         // One clause per listed field, ORed together.
                         var shoulds = new List<QueryContainer>();
-                        foreach (var field in funcListField)
+                        foreach (var field in fields)
                         {
                             if (string.IsNullOrEmpty(field))
                                 continue;
@@ -1552,15 +1552,15 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     {
                         if (type == typeof(string))
                         {
-                            var _fullTextField = GetEscapeTermFullTextField(firstFieldSortByConditionField);
+                            var _fullTextField = GetEscapeTermFullTextField(firstField);
 
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 if (_fullTextField == null)
                                 {
                                     return new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new QueryStringQuery
                                         {
                                             DefaultField = defaultFieldName,
@@ -1601,7 +1601,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 }
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new BoolQuery()
                                     {
                                         Should = allShoulds
@@ -1661,11 +1661,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         }
                         else
                         {
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new QueryStringQuery
                                     {
                                         DefaultField = defaultFieldName,
@@ -1683,7 +1683,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     else
                     {
                         var shoulds = new List<QueryContainer>();
-                        foreach (var field in funcListField)
+                        foreach (var field in fields)
                         {
                             if (string.IsNullOrEmpty(field))
                                 continue;
@@ -1844,15 +1844,15 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     {
                         if (type == typeof(string))
                         {
-                            var _fullTextField = GetEscapeTermFullTextField(firstFieldSortByConditionField);
+                            var _fullTextField = GetEscapeTermFullTextField(firstField);
 
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 if (_fullTextField == null)
                                 {
                                     return new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new QueryStringQuery
                                         {
                                             DefaultField = defaultFieldName,
@@ -1893,7 +1893,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 }
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new BoolQuery()
                                     {
                                         Should = allShoulds
@@ -1950,11 +1950,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         }
                         else
                         {
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new QueryStringQuery
                                     {
                                         DefaultField = defaultFieldName,
@@ -1972,7 +1972,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     else
                     {
                         var shoulds = new List<QueryContainer>();
-                        foreach (var field in funcListField)
+                        foreach (var field in fields)
                         {
                             if (string.IsNullOrEmpty(field))
                                 continue;
@@ -2134,13 +2134,13 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     {
                         if (type == typeof(DateTime))
                         {
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 // The cast cannot fail here, because the type/value check near the
                                 // top only allows a DateTime value with a DateTime field.
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new QueryContainerDescriptor<T>().DateRange(x => x.Field(defaultFieldName)
                                 .GreaterThan(DateMath.Anchored((DateTime)conditionParam.Value)))
                                 };
@@ -2151,11 +2151,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         }
                         else
                         {
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new QueryContainerDescriptor<T>().DateRange(x =>
                                   x.Field(defaultFieldName).GreaterThan(valueSearch))
                                 };
@@ -2171,7 +2171,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         // DateTime field takes the DateTime branch below only for a DateTime
                         // value; any other value is sent as its text, as for other types.
                         var shoulds = new List<QueryContainer>();
-                        foreach (var field in funcListField)
+                        foreach (var field in fields)
                         {
                             // No empty-entry skip in this loop; every split entry is looked up
                             // directly in the dictionaries.
@@ -2213,11 +2213,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     {
                         if (type == typeof(DateTime))
                         {
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new QueryContainerDescriptor<T>().DateRange(x => x.Field(defaultFieldName)
                                         .GreaterThanOrEquals(DateMath.Anchored((DateTime)conditionParam.Value)))
                                 };
@@ -2229,11 +2229,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         }
                         else
                         {
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new QueryContainerDescriptor<T>().DateRange(x =>
                                      x.Field(defaultFieldName).GreaterThanOrEquals(valueSearch))
                                 };
@@ -2246,7 +2246,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     else
                     {
                         var shoulds = new List<QueryContainer>();
-                        foreach (var field in funcListField)
+                        foreach (var field in fields)
                         {
                             var fName = dicFieldName[field];
                             var eType = dicFieldType[field];
@@ -2288,11 +2288,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     {
                         if (type == typeof(DateTime))
                         {
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new QueryContainerDescriptor<T>().DateRange(x => x.Field(defaultFieldName)
                                         .LessThan(DateMath.Anchored((DateTime)conditionParam.Value)))
                                 };
@@ -2309,11 +2309,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             // gives field < 42.
                             if (long.TryParse(valueSearch, out var valueLongSearch))
                             {
-                                if (IsNestedField(firstFieldSortByConditionField))
+                                if (IsNestedField(firstField))
                                 {
                                     return new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new QueryContainerDescriptor<T>().LongRange(x =>
                                         x.Field(defaultFieldName).LessThan(valueLongSearch))
                                     };
@@ -2334,11 +2334,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             // precision are rounded before the comparison.
                             if (double.TryParse(valueSearch, out var valueDoubleSearch))
                             {
-                                if (IsNestedField(firstFieldSortByConditionField))
+                                if (IsNestedField(firstField))
                                 {
                                     return new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new QueryContainerDescriptor<T>().Range(x =>
                                       x.Field(defaultFieldName).LessThan(valueDoubleSearch))
                                     };
@@ -2357,11 +2357,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             // A term range compares strings lexically: "9" sorts after "10", so
                             // "10" < "9" holds.
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new QueryContainerDescriptor<T>().TermRange(x =>
                                       x.Field(defaultFieldName).LessThan(valueSearch))
                                 };
@@ -2374,7 +2374,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     else
                     {
                         var shoulds = new List<QueryContainer>();
-                        foreach (var field in funcListField)
+                        foreach (var field in fields)
                         {
                             var fName = dicFieldName[field];
                             var eType = dicFieldType[field];
@@ -2447,11 +2447,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     {
                         if (type == typeof(DateTime))
                         {
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new QueryContainerDescriptor<T>().DateRange(x => x.Field(defaultFieldName)
                                         .LessThanOrEquals(DateMath.Anchored((DateTime)conditionParam.Value)))
                                 };
@@ -2467,11 +2467,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             // number drops the condition.
                             if (long.TryParse(valueSearch, out var valueLongSearch))
                             {
-                                if (IsNestedField(firstFieldSortByConditionField))
+                                if (IsNestedField(firstField))
                                 {
                                     return new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new QueryContainerDescriptor<T>().LongRange(x => 
                                             x.Field(defaultFieldName).LessThanOrEquals(valueLongSearch))
                                     };
@@ -2490,11 +2490,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             if (double.TryParse(valueSearch, out var valueDoubleSearch))
                             {
-                                if (IsNestedField(firstFieldSortByConditionField))
+                                if (IsNestedField(firstField))
                                 {
                                     return new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new QueryContainerDescriptor<T>().Range(x => x.Field(defaultFieldName)
                                             .LessThanOrEquals(valueDoubleSearch))
                                     };
@@ -2511,11 +2511,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         }
                         else
                         {
-                            if (IsNestedField(firstFieldSortByConditionField))
+                            if (IsNestedField(firstField))
                             {
                                 return new NestedQuery
                                 {
-                                    Path = GetNestedPath(firstFieldSortByConditionField),
+                                    Path = GetNestedPath(firstField),
                                     Query = new QueryContainerDescriptor<T>().TermRange(x => x.Field(defaultFieldName)
                                         .LessThanOrEquals(valueSearch))
                                 };
@@ -2528,7 +2528,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     else
                     {
                         var shoulds = new List<QueryContainer>();
-                        foreach (var field in funcListField)
+                        foreach (var field in fields)
                         {
                             var fName = dicFieldName[field];
                             var eType = dicFieldType[field];
@@ -2600,7 +2600,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     // A key field is matched with an ids query against document ids, not against a
                     // mapped field. Numeric-typed keys are sent as numbers when they parse and as
                     // text otherwise.
-                    if (IsKeyField(firstFieldSortByConditionField))
+                    if (IsKeyField(firstField))
                     {
                         var lstKey = new List<Id>();
                         foreach (var itemValue in (IEnumerable)conditionParam.Value)
@@ -2684,11 +2684,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             if (itemValue == null)
                             {
-                                if (IsNestedField(firstFieldSortByConditionField))
+                                if (IsNestedField(firstField))
                                 {
                                     shoulds.Add(new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new BoolQuery()
                                         {
                                             MustNot = new List<QueryContainer>()
@@ -2726,11 +2726,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 {
                                     if (_valueStr == string.Empty)
                                     {
-                                        if (IsNestedField(firstFieldSortByConditionField))
+                                        if (IsNestedField(firstField))
                                         {
                                             shoulds.Add(new NestedQuery
                                             {
-                                                Path = GetNestedPath(firstFieldSortByConditionField),
+                                                Path = GetNestedPath(firstField),
                                                 Query = new BoolQuery()
                                                 {
                                                     Must = new List<QueryContainer>()
@@ -2782,11 +2782,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                 }
                                 // The item text is query_string syntax, so operators or wildcards
                                 // inside an item are interpreted by the engine.
-                                if (IsNestedField(firstFieldSortByConditionField))
+                                if (IsNestedField(firstField))
                                 {
                                     shoulds.Add(new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new QueryStringQuery
                                         {
                                             DefaultField = defaultFieldName,
@@ -2813,7 +2813,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     }
                 // NotIn mirrors In, with the clauses placed under must_not.
                 case OperatorType.NotIn:
-                    if (IsKeyField(firstFieldSortByConditionField))
+                    if (IsKeyField(firstField))
                     {
                         var lstKey = new List<Id>();
                         foreach (var itemValue in (IEnumerable)conditionParam.Value)
@@ -2896,11 +2896,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                             // excludes documents that lack the field.
                             if (itemValue == null)
                             {
-                                if (IsNestedField(firstFieldSortByConditionField))
+                                if (IsNestedField(firstField))
                                 {
                                     shoulds.Add(new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new BoolQuery()
                                         {
                                             MustNot = new List<QueryContainer>()
@@ -2938,11 +2938,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                     // must_not this excludes documents whose value is empty.
                                     if (_valueStr == string.Empty)
                                     {
-                                        if (IsNestedField(firstFieldSortByConditionField))
+                                        if (IsNestedField(firstField))
                                         {
                                             shoulds.Add(new NestedQuery
                                             {
-                                                Path = GetNestedPath(firstFieldSortByConditionField),
+                                                Path = GetNestedPath(firstField),
                                                 Query = new BoolQuery()
                                                 {
                                                     Must = new List<QueryContainer>()
@@ -2992,11 +2992,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                         continue;
                                     }
                                 }
-                                if (IsNestedField(firstFieldSortByConditionField))
+                                if (IsNestedField(firstField))
                                 {
                                     shoulds.Add(new NestedQuery
                                     {
-                                        Path = GetNestedPath(firstFieldSortByConditionField),
+                                        Path = GetNestedPath(firstField),
                                         Query = new QueryStringQuery
                                         {
                                             DefaultField = defaultFieldName,
@@ -3093,11 +3093,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         Must = rangeShoulds
                     };
 
-                    if (IsNestedField(firstFieldSortByConditionField))
+                    if (IsNestedField(firstField))
                     {
                         return new NestedQuery
                         {
-                            Path = GetNestedPath(firstFieldSortByConditionField),
+                            Path = GetNestedPath(firstField),
                             Query = boolQuery
                         };
                     }
@@ -3134,11 +3134,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         Must = rangeDateShoulds
                     };
 
-                    if (IsNestedField(firstFieldSortByConditionField))
+                    if (IsNestedField(firstField))
                     {
                         return new NestedQuery
                         {
-                            Path = GetNestedPath(firstFieldSortByConditionField),
+                            Path = GetNestedPath(firstField),
                             Query = boolDateQuery
                         };
                     }
@@ -3211,11 +3211,11 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     // the engine matches everything.
                     var boolNotQuery = new BoolQuery { Should = notRangeShoulds };
 
-                    if (IsNestedField(firstFieldSortByConditionField))
+                    if (IsNestedField(firstField))
                     {
                         return new NestedQuery
                         {
-                            Path = GetNestedPath(firstFieldSortByConditionField),
+                            Path = GetNestedPath(firstField),
                             Query = boolNotQuery
                         };
                     }
@@ -3232,9 +3232,9 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             Must = new List<QueryContainer>()
                                     {
-                                        IsNestedField(firstFieldSortByConditionField) ? new NestedQuery
+                                        IsNestedField(firstField) ? new NestedQuery
                                         {
-                                            Path = GetNestedPath(firstFieldSortByConditionField),
+                                            Path = GetNestedPath(firstField),
                                             Query = new ExistsQuery { Field = defaultFieldName }
                                         }
                                         : new ExistsQuery()
@@ -3247,7 +3247,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
 
                     var existsShoulds = new List<QueryContainer>();
 
-                    foreach (var field in funcListField)
+                    foreach (var field in fields)
                     {
                         var fieldName = dicFieldName[field];
 
@@ -3280,9 +3280,9 @@ namespace TORDAREL.Core.ElasticSearch.Services
                         {
                             MustNot = new List<QueryContainer>()
                                     {
-                                        IsNestedField(firstFieldSortByConditionField) ? new NestedQuery
+                                        IsNestedField(firstField) ? new NestedQuery
                                         {
-                                            Path = GetNestedPath(firstFieldSortByConditionField),
+                                            Path = GetNestedPath(firstField),
                                             Query = new ExistsQuery { Field = defaultFieldName }
                                         }
                                         : new ExistsQuery()
@@ -3295,7 +3295,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
 
                     var notExistsShoulds = new List<QueryContainer>();
 
-                    foreach (var field in funcListField)
+                    foreach (var field in fields)
                     {
                         var fieldName = dicFieldName[field];
 

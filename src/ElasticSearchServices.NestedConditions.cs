@@ -44,14 +44,14 @@ namespace TORDAREL.Core.ElasticSearch.Services
                 // Field may list several fields split by ',' or ';'. The first entry is the
                 // default and supplies the name, type and escape fields used by the single-field
                 // paths and by In, NotIn and the range operators.
-                var listFieldAttributes = nestedConditionParam.Field.Split(',', ';');
-                if (listFieldAttributes.Length == 0)
+                var fields = nestedConditionParam.Field.Split(',', ';');
+                if (fields.Length == 0)
                 {
                     continue;
                 }
                 // The first listed field's name and type drive every single-field branch, and In,
                 // NotIn and the range operators use only this field.
-                var fieldNameOrigin = listFieldAttributes.First();
+                var fieldNameOrigin = fields.First();
                 var defaultFieldName = GetFieldName(fieldNameOrigin);
                 var defaultFieldType = GetFieldType(fieldNameOrigin);
                 //kiểm tra search nhiều trường hay không
@@ -62,7 +62,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                 // in the list. For example, "name,name" fails here instead of being de-duplicated.
                 // Fields whose type or resolved name comes back empty are dropped and take no part
                 // in the null check or the per-field loops below.
-                foreach (var field in listFieldAttributes)
+                foreach (var field in fields)
                 {
                     var nameField = GetFieldName(field);
                     var fieldType = GetFieldType(field);
@@ -118,7 +118,7 @@ namespace TORDAREL.Core.ElasticSearch.Services
                 }
 
                 //kiểm tra tìm trên multi field
-                var isSingle = listFieldAttributes.Length == 1;
+                var isSingle = fields.Length == 1;
                 // A null value becomes the empty string here. From this point, the null and
                 // empty-string branches must test nestedConditionParam.Value, not valueSearch, to
                 // tell the two apart.
