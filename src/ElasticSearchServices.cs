@@ -335,7 +335,6 @@ public abstract partial class ElasticSearchServices<T> : Disposable, IElasticSea
             Size = size,
             TrackTotalHits = true
         };
-        var json = GetSerializeRequest(searchRequest);
         var data = await _elasticClient.SearchAsync<T>(searchRequest);
         var totalfilter = data.Total;
         var totalPages = (int)Math.Ceiling(totalfilter / (decimal)size);
