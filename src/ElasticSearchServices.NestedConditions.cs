@@ -607,19 +607,6 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                     }
                                 }
                             }
-                            else
-                            {
-                                var queryContainer = new NestedQuery
-                                {
-                                    Path = GetNestedPath(fieldNameOrigin),
-                                    Query = new QueryStringQuery
-                                    {
-                                        DefaultField = defaultFieldName,
-                                        Query = ElasicSearchHelper.BuildQueryStringWithPrefixSuffix(valueSearch, 1)
-                                    }
-                                };
-                                break;
-                            }
                         }
                         else //tìm search trên multi field
                         {
@@ -719,19 +706,6 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                     }
                                 }
                             }
-                            else
-                            {
-                                var queryContainer = new NestedQuery
-                                {
-                                    Path = GetNestedPath(fieldNameOrigin),
-                                    Query = new QueryStringQuery
-                                    {
-                                        DefaultField = defaultFieldName,
-                                        Query = ElasicSearchHelper.BuildQueryStringWithPrefixSuffix(valueSearch, 2)
-                                    }
-                                };
-                                break;
-                            }
                         }
                         else //tìm search trên multi field
                         {
@@ -827,19 +801,6 @@ namespace TORDAREL.Core.ElasticSearch.Services
                                         }));
                                     }
                                 }
-                            }
-                            else
-                            {
-                                var queryContainer = new NestedQuery
-                                {
-                                    Path = GetNestedPath(fieldNameOrigin),
-                                    Query = new QueryStringQuery
-                                    {
-                                        DefaultField = defaultFieldName,
-                                        Query = ElasicSearchHelper.BuildQueryStringWithPrefixSuffix(valueSearch, 3)
-                                    }
-                                };
-                                break;
                             }
                         }
                         else //tìm search trên multi field
