@@ -563,7 +563,6 @@ namespace TORDAREL.Core.ElasticSearch.Services
 
                     case OperatorType.StartWith:
                         //trường hợp value == something
-                        valueSearch.NonUnicode();
                         //kiểm tra tìm trên multi field
                         if (isSingle)
                         {
@@ -663,7 +662,6 @@ namespace TORDAREL.Core.ElasticSearch.Services
 
                     case OperatorType.EndWith:
                         //trường hợp value == something
-                        valueSearch.NonUnicode();
                         //kiểm tra tìm trên multi field
                         if (isSingle)
                         {
@@ -759,7 +757,6 @@ namespace TORDAREL.Core.ElasticSearch.Services
 
                     case OperatorType.Contain:
                         //trường hợp value == something
-                        valueSearch.NonUnicode();
                         //kiểm tra tìm trên multi field
                         if (isSingle)
                         {
