@@ -1241,9 +1241,6 @@ namespace TORDAREL.Core.ElasticSearch.Services
                 // 2 for EndWith and 3 for Contain. The value was rejected earlier if it was null,
                 // but it may still be "".
                 case OperatorType.StartWith:
-                    // The result of this call is not kept; valueSearch is passed on unchanged, and
-                    // each variant below calls NonUnicode again itself.
-                    ESUtils.NonUnicode(valueSearch);
                     if (isSingle)
                     {
                         if (type == typeof(string))
@@ -1547,7 +1544,6 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     }
                 // The same structure as StartWith, with mode 2.
                 case OperatorType.EndWith:
-                    ESUtils.NonUnicode(valueSearch);
                     if (isSingle)
                     {
                         if (type == typeof(string))
@@ -1839,7 +1835,6 @@ namespace TORDAREL.Core.ElasticSearch.Services
                     }
                 // The same structure as StartWith, with mode 3.
                 case OperatorType.Contain:
-                    ESUtils.NonUnicode(valueSearch);
                     if (isSingle)
                     {
                         if (type == typeof(string))
